@@ -232,11 +232,13 @@ namespace AnalysisScopeGenerator
                 asmid = referencedAssembly.FullName;
 
                 // A reference already seen is skipped, so each assembly shows up in deps only
-                // once.
+                // once. The name it is asked by is marked too, as the runtime may give another
+                // version under another name.
                 if (visited.Contains(asmid))
                 {
                     continue;
                 }
+                visited.Add(asmid);
                 
                 if (appAssemblies.ContainsKey(asmid))
                 {
@@ -518,8 +520,13 @@ namespace AnalysisScopeGenerator
                    {
                        // if we don't have it, load it via ReflectionOnlyLoad (NOT reflectiononlyloadfrom)
                        dependency = Assembly.ReflectionOnlyLoad(refAssembly.FullName);
-                       // and add it to the library listing
+                       // and add it to the library listing, also under its own name where the
+                       // runtime gave another version than the one asked for, as visited knows it so
                        libAssemblies.Add(refAssembly.FullName, dependency);
+                       if (!libAssemblies.ContainsKey(dependency.FullName))
+                       {
+                           libAssemblies.Add(dependency.FullName, dependency);
+                       }
                    }
                     
                    // The traversal does not stop at the first failure. It keeps going, and result
