@@ -169,6 +169,28 @@ namespace AnalysisScopeGenerator.Tests
             Assert.Equal(new[] { "lib," + Sys, "app," + d }, File.ReadAllLines(privateScopes[1]));
         }
 
+        [Fact]
+        public void PrecompAddsTheCompiledSiteAsAppsOrFailsOnAMissingFolder()
+        {
+            string site = Path.Combine(dir, "site");
+            string lib = Compile(Path.Combine(site, "bin"), "SiteLib", "public class SiteLib { }");
+            Directory.CreateDirectory(Path.Combine(site, "App_Code", "sub"));
+            File.WriteAllText(Path.Combine(site, "App_Code", "sub", "Page.cs"), "public class Page : SiteLib { }");
+
+            string output;
+            Assert.Equal(0, Run(out output, "-target:" + scope, "-sys:" + Sys, "-precomp:" + site));
+            string[] apps = File.ReadAllLines(scope).Where(line => line.StartsWith("app," + dir)).ToArray();
+            Assert.Contains(apps, line => line.EndsWith("/bin/App_Code.dll"));
+            Assert.Contains(apps, line => line.EndsWith("/bin/SiteLib.dll") && line != "app," + lib);
+
+            string missing = Path.Combine(dir, "no-site");
+            File.Delete(scope);
+            Assert.Equal(255, Run(out output, "-target:" + scope, "-sys:" + Sys, "-precomp:" + missing));
+            Assert.StartsWith("ERROR: Precompilation path not found: \"" + missing + "\".", output);
+            Assert.Contains("usage:", output);
+            Assert.False(File.Exists(scope));
+        }
+
         /// <summary>
         /// These two libraries of the tests' own output ask for framework assemblies in versions
         /// that mono gives in others.
