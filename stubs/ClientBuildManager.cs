@@ -2,7 +2,8 @@
 // Mono's System.Web has the class but leaves PrecompileApplication unimplemented, and no package
 // precompiles an ASP.NET site. It has only the members that Program.PreCompile calls, and does the
 // plainest part of a precompilation: the site's bin/*.dll go into <target>/bin, and its
-// App_Code/**/*.cs are compiled into <target>/bin/App_Code.dll. Pages (.aspx) are not compiled.
+// App_Code/**/*.cs are compiled into <target>/bin/App_Code.dll against them and the framework's
+// usual assemblies. Pages (.aspx) are not compiled.
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
@@ -37,7 +38,9 @@ namespace System.Web.Compilation
         public void PrecompileApplication()
         {
             string targetBin = Directory.CreateDirectory(Path.Combine(targetDir, "bin")).FullName;
-            List<string> references = new List<string>();
+            // the framework assemblies that ASP.NET compiles App_Code against by default
+            List<string> references = new List<string> { "System.dll", "System.Core.dll", "System.Data.dll",
+                "System.Configuration.dll", "System.Web.dll", "System.Xml.dll" };
 
             string sourceBin = Path.Combine(sourceDir, "bin");
             if (Directory.Exists(sourceBin))

@@ -175,7 +175,7 @@ namespace AnalysisScopeGenerator.Tests
             string site = Path.Combine(dir, "site");
             string lib = Compile(Path.Combine(site, "bin"), "SiteLib", "public class SiteLib { }");
             Directory.CreateDirectory(Path.Combine(site, "App_Code", "sub"));
-            File.WriteAllText(Path.Combine(site, "App_Code", "sub", "Page.cs"), "public class Page : SiteLib { }");
+            File.WriteAllText(Path.Combine(site, "App_Code", "sub", "Page.cs"), "public class Page : SiteLib { public System.Web.HttpContext Context; }");
 
             string output;
             Assert.Equal(0, Run(out output, "-target:" + scope, "-sys:" + Sys, "-precomp:" + site));
