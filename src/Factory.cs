@@ -521,7 +521,7 @@ namespace AnalysisScopeGenerator
                        // if we don't have it, load it via ReflectionOnlyLoad (NOT reflectiononlyloadfrom)
                        dependency = Assembly.ReflectionOnlyLoad(refAssembly.FullName);
                        // and add it to the library listing, also under its own name where the
-                       // runtime gave another version than the one asked for, as visited knows it so
+                       // runtime gave another version than the one asked for: visited holds that one
                        libAssemblies.Add(refAssembly.FullName, dependency);
                        if (!libAssemblies.ContainsKey(dependency.FullName))
                        {
