@@ -448,10 +448,10 @@ namespace AnalysisScopeGenerator
         {
             // The new libraries are kept apart until the whole graph loads, so a failing app adds
             // nothing to the shared maps.
-            IDictionary<string, Assembly> sandbox = new Dictionary<string, Assembly>();
+            // The sandbox starts as a copy of the known libraries, so that those given only in
+            // the reference paths are found there and not looked for again by name.
+            IDictionary<string, Assembly> sandbox = new Dictionary<string, Assembly>(libAssemblies);
             IList<string> sandboxVisited = new List<string>(appAssemblies.Count);
-            // libAssemblies is left out on purpose: only libraries loaded during this app's
-            // traversal go into the sandbox, and libraries known earlier are loaded again by name.
             bool result = AddToSandbox(asm, appAssemblies, sandbox, sandboxVisited);
 
             if (result)
