@@ -65,8 +65,8 @@ namespace AnalysisScopeGenerator
             IDictionary<string, Assembly> appAssemblies = LoadAssemblies(appAssemblyPaths);
 
             Assembly sysAsm = Assembly.ReflectionOnlyLoadFrom(sysAssemblyPath);
-            // Add throws if the system assembly has the same identity as one of the refs.
-            allLibs.Add(sysAsm.FullName, sysAsm);
+            // The system assembly takes the place of a ref with the same identity.
+            allLibs[sysAsm.FullName] = sysAsm;
 
             // visited gathers every assembly reached from any app that loaded. It is what filters
             // the libraries written to the global scope.
