@@ -135,8 +135,8 @@ namespace AnalysisScopeGenerator
                 // an argument without a ':' indicates that we should show the help menu
                 if (!arg.StartsWith("-") || !arg.Contains(":"))
                 {
-                    Console.WriteLine(new StringBuilder(
-                    "ERROR: Illegal argument format. Arguments must be in the format \"-<argname>:<argval>\""));
+                    Console.WriteLine(
+                    "ERROR: Illegal argument format. Arguments must be in the format \"-<argname>:<argval>\"");
                     return null;
                 }
 
