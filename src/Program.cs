@@ -196,8 +196,7 @@ namespace AnalysisScopeGenerator
             // create the parameters for the precompilation
             // for the purposes of instrumentation, I figure
             // we should use FixedNames and ForceDebug
-            ClientBuildManagerParameter cbmp;
-            cbmp = new ClientBuildManagerParameter();
+            ClientBuildManagerParameter cbmp = new ClientBuildManagerParameter();
             // FixedNames keeps the output assembly names stable from one build to the next, and
             // ForceDebug makes debug builds.
             cbmp.PrecompilationFlags = PrecompilationFlags.FixedNames | PrecompilationFlags.ForceDebug;
